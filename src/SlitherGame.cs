@@ -407,11 +407,11 @@ namespace Slither
 				// edit input
 				if (OldGamePadState.IsButtonDown(Buttons.DPadUp) && gamePad1State.IsButtonUp(Buttons.DPadUp))
 				{
-					TheSnake.Speed++;
+					TheSnake.MinSpeed++;
 				}
 				if (OldGamePadState.IsButtonDown(Buttons.DPadDown) && gamePad1State.IsButtonUp(Buttons.DPadDown))
 				{
-					TheSnake.Speed--;
+					TheSnake.MinSpeed--;
 				}
 				if (OldGamePadState.IsButtonDown(Buttons.DPadLeft) && gamePad1State.IsButtonUp(Buttons.DPadLeft))
 				{
@@ -1278,7 +1278,7 @@ namespace Slither
 			var confData = doc.Element("Level");
 
 			// save the snake
-			confData.SetElementValue("Speed", TheSnake.Speed);
+			confData.SetElementValue("Speed", TheSnake.MinSpeed);
 			confData.SetElementValue("MaxLength", Trail.TileLength);
 
 			// delete existing pucks

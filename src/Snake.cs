@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
@@ -189,6 +188,7 @@ namespace Slither
                 }
 
                 PrevMouseState = mouseState.LeftButton == ButtonState.Pressed;
+                return;
             }
 
             if (GettingStartDir)
@@ -270,9 +270,9 @@ namespace Slither
                 if (diff < -MathHelper.Pi)
                     diff += MathHelper.TwoPi;
 
-                // The turn per frame is capped at Speed / MinTurnRadius radians. This cap is not
-                // scaled by dt, so the turn rate depends on the frame rate.
-                float maxDeltaAngle = Speed / MinTurnRadius;
+                // The turn per frame is capped at Speed * dt / MinTurnRadius radians, the turn
+                // rate of a circle of that radius.
+                float maxDeltaAngle = Speed * dt / MinTurnRadius;
                 diff = Math.Min(maxDeltaAngle, Math.Max(-maxDeltaAngle, diff));
 
                 float finalAngle = dirAngle + diff;
