@@ -1026,7 +1026,7 @@ namespace Slither
             // which way the edge runs in X and on the snake's alignment. Where a region's edges
             // overlap, opposite-running edges add to opposite channels, so the net channel inside
             // the region differs from the pixels outside it.
-            bool alignment = !SlitherGame.Instance.TheSnake.Alignment;
+            bool alignment = SlitherGame.Instance.TheSnake.Alignment;
             bool northBound = (start.X < end.X);
            
             Vector3 realStart = start;
@@ -1042,7 +1042,7 @@ namespace Slither
                 realEnd = start;
             }
 
-            //if we want puck on the right, then northBound must == false
+            //if we want puck on the right, then northBound must == true
             if (northBound && alignment == true)
             {
                 color = LeftColor;

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Slither;
 using Xunit;
 
@@ -101,6 +102,25 @@ public static class GameThread
             TheGame.TheSnake.Alignment = true;
             TheGame.State = SlitherGame.GameState.MainMenu;
         });
+    }
+
+    /// <summary>The pixels that draw leaves on a clear 800 x 800 render target.</summary>
+    public static Color[] Render(Action draw)
+    {
+        GraphicsDevice device = TheGame.GraphicsDevice;
+        using (var target = new RenderTarget2D(device, 800, 800))
+        {
+            device.SetRenderTarget(target);
+            device.Clear(Color.Transparent);
+            device.BlendState = BlendState.AlphaBlend;
+            device.DepthStencilState = DepthStencilState.None;
+            device.RasterizerState = RasterizerState.CullCounterClockwise;
+            draw();
+            device.SetRenderTarget(null);
+            var pixels = new Color[800 * 800];
+            target.GetData(pixels);
+            return pixels;
+        }
     }
 
     /// <summary>One 60 Hz frame of the snake's own Update, with no button held.</summary>

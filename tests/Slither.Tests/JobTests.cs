@@ -103,6 +103,11 @@ public class JobTests
             Judge2.ScoreHelperPuck scored = TheGame.Judger.ScoreRegionList.SelectMany(r => r.ScoredPucks).Single();
             Assert.Same(TheGame.Pucks[0], scored.Puck);
 
+            // The good side is shaded GoodColor, game (12, 18) at pixel (256, 364).
+            Color[] shading = Render(TheGame.Judger.Draw);
+            Assert.Equal(Judge2.GoodColor, shading[364 * 800 + 256]);
+            Assert.Equal(Color.Transparent, shading[580 * 800 + 580]);
+
             snake.Alignment = false;
             Assert.Equal(-1000, TheGame.Judger.ScoreLevel(20));
         });

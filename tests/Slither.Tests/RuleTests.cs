@@ -63,7 +63,7 @@ public class RuleTests
             // game (10..22, 20) is pixels (220..436, 400), 9 either side
             Snake snake = Place(new Vector2(10, 20), Vector2.UnitX);
             Drive(snake, new Vector2(22, 20));
-            Color[] pixels = DrawInto(snake);
+            Color[] pixels = Render(snake.Draw);
             Color under = pixels[400 * 800 + 400];
             Assert.InRange(under.R, 200, 224);
             Assert.InRange(under.G, 170, 192);
@@ -71,30 +71,12 @@ public class RuleTests
             Assert.Equal(Color.Transparent, pixels[380 * 800 + 400]);
 
             snake.LastAlignmentChangeStartTime = (float)SlitherGame.Time.TotalGameTime.TotalSeconds - snake.AlignmentChangeDuration / 2;
-            Assert.True(DrawInto(snake)[400 * 800 + 400].B > 200);
+            Assert.True(Render(snake.Draw)[400 * 800 + 400].B > 200);
 
             snake.Distance += Trail.MaxLength;
-            Assert.Equal(Color.Transparent, DrawInto(snake)[400 * 800 + 400]);
+            Assert.Equal(Color.Transparent, Render(snake.Draw)[400 * 800 + 400]);
         });
         BackToMenu();
-    }
-
-    static Color[] DrawInto(Snake snake)
-    {
-        GraphicsDevice device = TheGame.GraphicsDevice;
-        using (var target = new RenderTarget2D(device, 800, 800))
-        {
-            device.SetRenderTarget(target);
-            device.Clear(Color.Transparent);
-            device.BlendState = BlendState.AlphaBlend;
-            device.DepthStencilState = DepthStencilState.None;
-            device.RasterizerState = RasterizerState.CullCounterClockwise;
-            snake.Draw();
-            device.SetRenderTarget(null);
-            var pixels = new Color[800 * 800];
-            target.GetData(pixels);
-            return pixels;
-        }
     }
 
     [Fact]
