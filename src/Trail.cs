@@ -124,11 +124,11 @@ namespace Slither
         public void Update(Snake snake)
         {
             Chunk chunk = Chunks[CurrentChunk];
-            SetPoint(chunk, CurrentSegment + 1, snake);
 
             float segmentLength = MaxLength / ((NumberOfChunks - 1) * SegmentsPerChunk);
-            if ((chunk.Points[CurrentSegment + 1] - chunk.Points[CurrentSegment]).Length() >= segmentLength)
+            if ((new Vector3(snake.Position, 0) - chunk.Points[CurrentSegment]).Length() >= segmentLength)
             {
+                SetPoint(chunk, CurrentSegment + 1, snake);
                 CurrentSegment++;
                 if (CurrentSegment == SegmentsPerChunk)
                 {
