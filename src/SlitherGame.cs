@@ -496,7 +496,7 @@ namespace Slither
 					ButtonDown = true;
 				}
 
-				if (ButtonDown && mouseState.LeftButton == ButtonState.Released && mouseState.RightButton == ButtonState.Released &&
+				if (state == GameState.Editor && ButtonDown && mouseState.LeftButton == ButtonState.Released && mouseState.RightButton == ButtonState.Released &&
 					mouseState.MiddleButton == ButtonState.Released)
 				{
 					EditorMousePuck = null;

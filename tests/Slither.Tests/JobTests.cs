@@ -164,7 +164,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_TheEditorAddsAPuckAndSavesTheLevelForATestPlay()
+    public void J7_TheEditorAddsAPuckSavesTheLevelForATestPlayAndEscapesToPlay()
     {
         string copy = "Content/Levels/EditorCopy.xml";
         File.Copy("Content/Levels/Level1.xml", copy, true);
@@ -202,6 +202,20 @@ public class JobTests
             XElement saved = XDocument.Load(copy).Root;
             Assert.Equal("15", saved.Element("Speed").Value);
             Assert.Equal(3, saved.Elements("Puck").Count());
+
+            // Escape in the editor saves and returns to play, even once the key is up.
+            Xdotool("keydown Home");
+            WaitFor(() => TheGame.State == State.Editor, "the editor again");
+            Xdotool("keyup Home");
+            On(() => TheGame.TheSnake.MinSpeed = 16);
+            Xdotool("keydown Escape");
+            WaitFor(() => TheGame.State != State.Editor, "leaving the editor");
+            Xdotool("keyup Escape");
+            TimeSpan left = On(() => SlitherGame.Time.TotalGameTime);
+            WaitFor(() => SlitherGame.Time.TotalGameTime > left + TimeSpan.FromSeconds(0.2), "frames with Escape up");
+            Assert.Equal(State.Playing, On(() => TheGame.State));
+            Assert.False(On(() => TheGame.EditorTest));
+            Assert.Equal("16", XDocument.Load(copy).Root.Element("Speed").Value);
         }
         finally
         {
