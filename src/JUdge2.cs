@@ -573,14 +573,13 @@ namespace Slither
                     }
 
                     //get intersections for this segment too
-                    foreach (Intersection inter in intersectionList)
+                    foreach (Intersection inter in intersectionList.OrderBy(x => x.alpha2))
                     {
-                        // Only the first stored crossing on this segment as its second branch is
-                        // appended here.
+                        // Every stored crossing on this segment as its second branch is appended
+                        // here, in the order met along the segment.
                         if ((inter.chunk2 == i) && (inter.segment2 == j))
                         {
                             order.Add(inter.index);
-                            break;
                         }
                     }
                 }
@@ -896,8 +895,8 @@ namespace Slither
 
                     if (last)
                     {
-                        Vector3 vector = line1End - line1Start;
-                        line1End = line1Start + vector * section.endIntersectionAlpha;
+                        Vector3 segmentStart = trail.Chunks[currentChunk].Points[currentSegment];
+                        line1End = segmentStart + (line1End - segmentStart) * section.endIntersectionAlpha;
                     }
 
 
@@ -1009,8 +1008,7 @@ namespace Slither
         {
             if (TargetTexture != null)
             {
-                SlitherGame.Sprites.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
-                SlitherGame.Graphics.GraphicsDevice.SamplerStates[0] = Puck.PuckSampler;
+                SlitherGame.Sprites.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, Puck.PuckSampler, null, null);
                 SlitherGame.Sprites.Draw(TargetTexture, SlitherGame.Instance.Viewport, Color.White);
                 SlitherGame.Sprites.End();
             }

@@ -52,7 +52,8 @@ namespace Slither
             using (XmlReader reader = XmlReader.Create(filename))
             {
                 reader.MoveToContent();
-                while (reader.Read())
+                reader.Read();
+                while (!reader.EOF)
                 {
                     if (reader.NodeType == XmlNodeType.Element)
                     {
@@ -98,6 +99,14 @@ namespace Slither
                             Direction.Y = reader.ReadElementContentAsFloat();
                             Velocity.Y = Direction.Y;
                         }
+                        else
+                        {
+                            reader.Read();
+                        }
+                    }
+                    else
+                    {
+                        reader.Read();
                     }
                 }
             }

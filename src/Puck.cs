@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -27,7 +28,8 @@ namespace Slither
             using (XmlReader reader = XmlReader.Create(filename))
             {
                 reader.MoveToContent();
-                while (reader.Read())
+                reader.Read();
+                while (!reader.EOF)
                 {
                     if (reader.NodeType == XmlNodeType.Element)
                     {
@@ -35,7 +37,11 @@ namespace Slither
                             GoodTexture = SlitherGame.ContentMan.Load<Texture2D>(reader.ReadElementContentAsString());
                         else if (reader.Name == "BadPuck")
                             BadTexture = SlitherGame.ContentMan.Load<Texture2D>(reader.ReadElementContentAsString());
+                        else
+                            reader.Read();
                     }
+                    else
+                        reader.Read();
                 }
             }
         }
@@ -56,15 +62,14 @@ namespace Slither
             Alignment = bool.Parse(reader.Value);
 
             reader.MoveToAttribute("Radius");
-            // float.Parse uses the current culture, so a comma-decimal locale can misread files
-            // written with dots.
-            Radius = float.Parse(reader.Value);
+            // Level files are written with dots, whatever the current culture.
+            Radius = float.Parse(reader.Value, CultureInfo.InvariantCulture);
 
             reader.MoveToAttribute("StartPositionX");
-            Position.X = float.Parse(reader.Value);
+            Position.X = float.Parse(reader.Value, CultureInfo.InvariantCulture);
 
             reader.MoveToAttribute("StartPositionY");
-            Position.Y = float.Parse(reader.Value);
+            Position.Y = float.Parse(reader.Value, CultureInfo.InvariantCulture);
         }
 
         public void Update()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
@@ -198,7 +199,8 @@ namespace Slither
 			try
 			{
 				reader.MoveToContent();
-				while (reader.Read())
+				reader.Read();
+				while (!reader.EOF)
 				{
 					if (reader.NodeType == XmlNodeType.Element)
 					{
@@ -206,6 +208,14 @@ namespace Slither
 						{
 							Levels.Add(reader.ReadElementContentAsString());
 						}
+						else
+						{
+							reader.Read();
+						}
+					}
+					else
+					{
+						reader.Read();
 					}
 				}
 			}
@@ -771,8 +781,7 @@ namespace Slither
 		}
 		public void DrawBackground()
 		{
-			Sprites.Begin(SpriteSortMode.Texture, BlendState.AlphaBlend);
-			Graphics.GraphicsDevice.SamplerStates[0] = Puck.PuckSampler;
+			Sprites.Begin(SpriteSortMode.Texture, BlendState.AlphaBlend, Puck.PuckSampler, null, null);
 			Sprites.Draw(Background, Viewport, Color.White);
 			Sprites.End();
 		}
@@ -1074,7 +1083,8 @@ namespace Slither
 			using (XmlReader reader = XmlReader.Create(level))
 			{
 				reader.MoveToContent();
-				while (reader.Read())
+				reader.Read();
+				while (!reader.EOF)
 				{
 					if (reader.NodeType == XmlNodeType.Element)
 					{
@@ -1102,6 +1112,14 @@ namespace Slither
 						{
 							GeneratePucks(reader);
 						}
+						else
+						{
+							reader.Read();
+						}
+					}
+					else
+					{
+						reader.Read();
 					}
 				}
 			}
@@ -1122,15 +1140,15 @@ namespace Slither
 			reader.MoveToAttribute("Count");
 			int count = int.Parse(reader.Value);
 			reader.MoveToAttribute("Radius");
-			float radius = float.Parse(reader.Value);
+			float radius = float.Parse(reader.Value, CultureInfo.InvariantCulture);
 			reader.MoveToAttribute("RadiusVar");
-			float radiusVar = float.Parse(reader.Value);
+			float radiusVar = float.Parse(reader.Value, CultureInfo.InvariantCulture);
 			reader.MoveToAttribute("SpreadRadius");
-			float spreadRadius = float.Parse(reader.Value);
+			float spreadRadius = float.Parse(reader.Value, CultureInfo.InvariantCulture);
 			reader.MoveToAttribute("SpreadRadiusVar");
-			float spreadRadiusVar = float.Parse(reader.Value);
+			float spreadRadiusVar = float.Parse(reader.Value, CultureInfo.InvariantCulture);
 			reader.MoveToAttribute("JitterRadius");
-			float jitterRadius = float.Parse(reader.Value);
+			float jitterRadius = float.Parse(reader.Value, CultureInfo.InvariantCulture);
 
 			// figure out by black and white by counting
 			bool[] color = new bool[count];

@@ -55,8 +55,9 @@ namespace Slither
             using (XmlReader reader = XmlReader.Create(filename))
             {
                 reader.MoveToContent();
+                reader.Read();
 
-                while (reader.Read())
+                while (!reader.EOF)
                 {
                     if (reader.NodeType == XmlNodeType.Element)
                     {
@@ -86,7 +87,11 @@ namespace Slither
                             Direction.Y = reader.ReadElementContentAsFloat();
                             Velocity.Y = Direction.Y;
                         }
+                        else
+                            reader.Read();
                     }
+                    else
+                        reader.Read();
                 }
             }
 

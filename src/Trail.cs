@@ -55,7 +55,8 @@ namespace Slither
             using (XmlReader reader = XmlReader.Create(filename))
             {
                 reader.MoveToContent();
-                while (reader.Read())
+                reader.Read();
+                while (!reader.EOF)
                 {
                     if (reader.NodeType == XmlNodeType.Element)
                     {
@@ -65,7 +66,11 @@ namespace Slither
                             TrailTexture = SlitherGame.ContentMan.Load<Texture2D>(reader.ReadElementContentAsString());
                         else if (reader.Name == "TrailEffect")
                             TrailEffect = SlitherGame.ContentMan.Load<Effect>(reader.ReadElementContentAsString());
+                        else
+                            reader.Read();
                     }
+                    else
+                        reader.Read();
                 }
             }
 

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -110,6 +112,17 @@ public class JobTests
 
             snake.Alignment = false;
             Assert.Equal(-1000, TheGame.Judger.ScoreLevel(20));
+
+            // Two stretches 0.3 apart crossed by one later segment: each crossing is met twice,
+            // the second time in the order met along that segment.
+            snake = Place(new Vector2(5, 20), Vector2.UnitX);
+            Drive(snake, new Vector2(15, 20), new Vector2(15, 20.3f), new Vector2(7, 20.3f), new Vector2(7, 21.7f), new Vector2(10, 21.7f), new Vector2(10, 18));
+            Trail tail = snake.Tail;
+            var crossings = new List<Judge2.Intersection>();
+            var order = new List<int>();
+            TheGame.Judger.FindAllIntersections(ref tail, ref crossings, ref order);
+            Assert.Equal(crossings[0].segment2, crossings[1].segment2);
+            Assert.Equal(new[] { 0, 1, 1, 0 }, order);
         });
         BackToMenu();
     }
@@ -143,22 +156,50 @@ public class JobTests
     [Fact]
     public void J6_LevelsSetTheStageThePucksTheSnakeAndTheTrail()
     {
+        string compact = "Content/Levels/Compact.xml";
         On(() =>
         {
-            TheGame.LoadLevel("Level1");
-            Assert.Equal(40, SlitherGame.StageWidth);
-            Assert.Equal(12, TheGame.TheSnake.MinSpeed);
-            Assert.Equal(2, TheGame.TheSnake.MinTurnRadius);
-            Assert.Equal(10, Trail.TileLength);
-            Assert.Equal(new[] { true, false }, TheGame.Pucks.Select(p => p.Alignment));
-            Assert.Equal(new Vector2(25, 20), TheGame.Pucks[1].Position);
-            Assert.Equal(1.5f, TheGame.Pucks[1].Radius);
+            // The files' dots are read as dots under a comma-decimal culture.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Effect effect = Trail.TrailEffect;
+            try
+            {
+                TheGame.LoadLevel("Level1");
+                Assert.Equal(40, SlitherGame.StageWidth);
+                Assert.Equal(12, TheGame.TheSnake.MinSpeed);
+                Assert.Equal(2, TheGame.TheSnake.MinTurnRadius);
+                Assert.Equal(10, Trail.TileLength);
+                Assert.Equal(new[] { true, false }, TheGame.Pucks.Select(p => p.Alignment));
+                Assert.Equal(new Vector2(25, 20), TheGame.Pucks[1].Position);
+                Assert.Equal(1.5f, TheGame.Pucks[1].Radius);
 
-            TheGame.LoadLevel("Level2");
-            Assert.Equal(5, TheGame.Pucks.Count);
-            Assert.Equal(3, TheGame.Pucks.Count(p => p.Alignment));
-            Assert.Equal(new Vector2(20, 20), TheGame.Pucks[0].Position);
-            Assert.All(TheGame.Pucks, p => Assert.InRange(Vector2.Distance(p.Position, new Vector2(20, 20)), 0, 15));
+                TheGame.LoadLevel("Level2");
+                Assert.Equal(5, TheGame.Pucks.Count);
+                Assert.Equal(3, TheGame.Pucks.Count(p => p.Alignment));
+                Assert.Equal(new Vector2(20, 20), TheGame.Pucks[0].Position);
+                Assert.All(TheGame.Pucks, p => Assert.InRange(Vector2.Distance(p.Position, new Vector2(20, 20)), 0, 15));
+                Assert.All(TheGame.Pucks, p => Assert.InRange(p.Radius, 0.9f, 1.5f));
+
+                // A level file with no whitespace between its elements loses none of them.
+                XDocument level = XDocument.Load("Content/Levels/Level1.xml");
+                level.Root.SetElementValue("Height", 30);
+                level.Root.SetElementValue("MaxSpeed", 30);
+                level.Save(compact, SaveOptions.DisableFormatting);
+                Puck.BadTexture = null;
+                Trail.TrailEffect = null;
+                TheGame.LoadLevel("Compact");
+                Assert.Equal(30, SlitherGame.StageHeight);
+                Assert.Equal(30, TheGame.TheSnake.MaxSpeed);
+                Assert.NotNull(Puck.BadTexture);
+                Assert.Same(effect, Trail.TrailEffect);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                Trail.TrailEffect = effect;
+                File.Delete(compact);
+            }
         });
         BackToMenu();
     }
