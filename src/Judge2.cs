@@ -410,9 +410,9 @@ namespace Slither
                     // Edges are drawn only while testing the first puck (j == 0), so each region's
                     // outline lands in the target exactly once however many pucks there are. With
                     // no pucks, nothing is drawn.
-                    bool shouldDraw = IsPointInRegion(ref trail, puck.Position, region, ref alignment, (j == 0));
+                    bool inside = IsPointInRegion(ref trail, puck.Position, region, ref alignment, (j == 0));
 
-                    if (shouldDraw)
+                    if (inside)
                     {
                         //puck is inside region, score it
 
@@ -1025,7 +1025,7 @@ namespace Slither
             // overlap, opposite-running edges add to opposite channels, so the net channel inside
             // the region differs from the pixels outside it.
             bool alignment = SlitherGame.Instance.TheSnake.Alignment;
-            bool northBound = (start.X < end.X);
+            bool eastBound = (start.X < end.X);
            
             Vector3 realStart = start;
             Vector3 realEnd = end;
@@ -1034,19 +1034,19 @@ namespace Slither
 
             // Vertices are always laid out from lower X to higher X so the two triangles keep a
             // consistent shape.
-            if (!northBound)
+            if (!eastBound)
             {
                 realStart = end;
                 realEnd = start;
             }
 
-            //if we want puck on the right, then northBound must == true
-            if (northBound && alignment == true)
+            //if we want puck on the right, then eastBound must == true
+            if (eastBound && alignment == true)
             {
                 color = LeftColor;
             }
 
-            if (!northBound && alignment == false)
+            if (!eastBound && alignment == false)
             {
                 color = LeftColor;
             }

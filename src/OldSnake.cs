@@ -320,17 +320,17 @@ namespace Slither
 
                 // A full chunk draws every segment; the chunk being written draws only up to
                 // CurrentSegment, plus one for the open end.
-                int indexCount = (Trail.SegmentsPerChunk + 1) * 2;
+                int vertexCount = (Trail.SegmentsPerChunk + 1) * 2;
                 int primitiveCount = Trail.SegmentsPerChunk * 2;
                 if (chunk.Current)
                 {
-                    indexCount = (Tail.CurrentSegment + 2) * 2;
+                    vertexCount = (Tail.CurrentSegment + 2) * 2;
                     primitiveCount = (Tail.CurrentSegment + 1) * 2;
                 }
 
                 SlitherGame.Graphics.GraphicsDevice.DrawUserIndexedPrimitives(
                     PrimitiveType.TriangleList,
-                    chunk.VertexData, 0, indexCount,
+                    chunk.VertexData, 0, vertexCount,
                     Trail.TrailIndices, 0, primitiveCount,
                     Trail.TrailDec);
             }
@@ -425,18 +425,18 @@ namespace Slither
                 // sideways and 2 ahead. It is clamped to [mouseDistance / MouseDeadZone, 1], so
                 // near the head backward aims are blended toward the current heading; at full
                 // distance the aim is used as is.
-                var backTrackDiameter = 1 + Vector2.Dot(desiredDirection, Direction);
+                var aimWeight = 1 + Vector2.Dot(desiredDirection, Direction);
                 var minAngleModifier = MathHelper.Clamp(mouseDistance / MouseDeadZone, 0, 1);
-                backTrackDiameter = MathHelper.Clamp(backTrackDiameter, minAngleModifier, 1);
+                aimWeight = MathHelper.Clamp(aimWeight, minAngleModifier, 1);
 
-                desiredDirection = (backTrackDiameter * desiredDirection) + ((1 - backTrackDiameter) * Direction);
+                desiredDirection = (aimWeight * desiredDirection) + ((1 - aimWeight) * Direction);
 
                 // Speed rises linearly from MinSpeed to MaxSpeed as the cursor moves from
                 // MouseSpeedMinDistance to MouseSpeedDistance. With 5 and 200, a cursor 102.5 away
                 // gives half way.
-                var speedModifider = (mouseDistance - MouseSpeedMinDistance) / (MouseSpeedDistance - MouseSpeedMinDistance);
-                speedModifider = Math.Min(Math.Max(0.0f, speedModifider), 1.0f);
-                speed = MinSpeed + (speedModifider * (MaxSpeed - MinSpeed));
+                var speedModifier = (mouseDistance - MouseSpeedMinDistance) / (MouseSpeedDistance - MouseSpeedMinDistance);
+                speedModifier = Math.Min(Math.Max(0.0f, speedModifier), 1.0f);
+                speed = MinSpeed + (speedModifier * (MaxSpeed - MinSpeed));
             }
             else
             {

@@ -248,9 +248,8 @@ namespace Slither
 			// get input
 			GamePadState gamePad1State = GamePad.GetState(PlayerIndex.One);
 
-			// Despite the name, this is the unclamped total game time.
-			float clampedTime = (float)Time.TotalGameTime.TotalSeconds;
-			float stateTime = clampedTime - StateStartTime;
+			float totalTime = (float)Time.TotalGameTime.TotalSeconds;
+			float stateTime = totalTime - StateStartTime;
 			// updating per state
 			if (state == GameState.MainMenu)
 			{
@@ -494,11 +493,10 @@ namespace Slither
 				}
 				else if (mouseState.MiddleButton == ButtonState.Pressed && !ButtonDown)
 				{
-					Vector2 screenSpace = Vector2.Zero;
-					// The name is reversed: this holds the game-space position of the cursor.
-					ScreenSpaceToGameSpace(mouseState.X, mouseState.Y, ref screenSpace);
+					Vector2 gameSpace = Vector2.Zero;
+					ScreenSpaceToGameSpace(mouseState.X, mouseState.Y, ref gameSpace);
 
-					int index = FindNearestPuck(screenSpace);
+					int index = FindNearestPuck(gameSpace);
 					if (index != -1)
 					{
 						Pucks.RemoveAt(index);
@@ -515,10 +513,10 @@ namespace Slither
 
 				if (EditorMousePuck != null)
 				{
-					Vector2 screenSpace = Vector2.Zero;
-					ScreenSpaceToGameSpace(mouseState.X, mouseState.Y, ref screenSpace);
+					Vector2 gameSpace = Vector2.Zero;
+					ScreenSpaceToGameSpace(mouseState.X, mouseState.Y, ref gameSpace);
 
-					EditorMousePuck.Position = screenSpace;
+					EditorMousePuck.Position = gameSpace;
 				}
 			}
 			else if (state == GameState.Scoring)
@@ -863,7 +861,7 @@ namespace Slither
 					GetScoreAlpha(numVisited, stateTime, ref nonSmoothed, ref percent);
 					if (nonSmoothed > 0.0f && nonSmoothed <= 1.0f)
 					{
-						Vector2 Newstart = screenSpace;
+						Vector2 nextCenter = screenSpace;
 
 						Judge2.ScoreHelperRegion scoredRegion = null;
 						// The text travels from this region toward the next region that has scored
@@ -878,14 +876,13 @@ namespace Slither
 						}
 						if (scoredRegion != null)
 						{
-							Newstart = scoredRegion.Center;
+							nextCenter = scoredRegion.Center;
 						}
 
-						Vector2 end = region.Center;
+						Vector2 regionCenter = region.Center;
 						nonSmoothed = 3 * nonSmoothed * nonSmoothed - 2 * nonSmoothed * nonSmoothed * nonSmoothed;
-						// At nonSmoothed 0 this gives end, the current region's centre; at 1 it
-						// gives Newstart. The naming is inverted from the direction of motion.
-						textPosition = Newstart * nonSmoothed + end * (1.0f - nonSmoothed);
+						// At nonSmoothed 0 this gives regionCenter; at 1 it gives nextCenter.
+						textPosition = nextCenter * nonSmoothed + regionCenter * (1.0f - nonSmoothed);
 
 						drawOffScreen = true;
 						textScale = 1.0f;
@@ -1158,8 +1155,8 @@ namespace Slither
 			int white = (int)Math.Floor(count / 2.0);
 			for (int i = 0; i < count; i++)
 			{
-				float numLeft = (float)r.NextDouble();
-				if (numLeft < (float)black / (float)(black + white))
+				float roll = (float)r.NextDouble();
+				if (roll < (float)black / (float)(black + white))
 				{
 					color[i] = true;
 					black--;

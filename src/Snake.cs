@@ -176,8 +176,8 @@ namespace Slither
             {
                 // Start needs a press edge, released last frame and pressed now. A button already
                 // held when the game loads does not start the snake.
-                bool yo = !PrevMouseState && mouseState.LeftButton == ButtonState.Pressed;
-                if (yo)
+                bool pressed = !PrevMouseState && mouseState.LeftButton == ButtonState.Pressed;
+                if (pressed)
                 {
                     Vector2 startingPos = Vector2.Zero;
                     SlitherGame.ScreenSpaceToGameSpace(mouseState.X, mouseState.Y, ref startingPos);
@@ -219,8 +219,8 @@ namespace Slither
 
                 // Letting go of the button before choosing a direction cancels the start and
                 // clears the tail.
-                bool oops = PrevMouseState && mouseState.LeftButton == ButtonState.Released;
-                if (oops)
+                bool released = PrevMouseState && mouseState.LeftButton == ButtonState.Released;
+                if (released)
                 {
                     HasStarted = false;
                     Tail.Reset();
@@ -468,23 +468,23 @@ namespace Slither
                     // A full chunk has SegmentsPerChunk + 1 vertex pairs and SegmentsPerChunk
                     // quads, each quad being two triangles. The chunk still being filled draws
                     // only up to CurrentSegment.
-                    int metaSegments = (Trail.SegmentsPerChunk + 1) * 2;
-                    int count = Trail.SegmentsPerChunk * 2;
+                    int vertexCount = (Trail.SegmentsPerChunk + 1) * 2;
+                    int primitiveCount = Trail.SegmentsPerChunk * 2;
 
                     if (chunk.Current)
                     {
-                        metaSegments = (Tail.CurrentSegment + 2) * 2;
-                        count = (Tail.CurrentSegment + 1) * 2;
+                        vertexCount = (Tail.CurrentSegment + 2) * 2;
+                        primitiveCount = (Tail.CurrentSegment + 1) * 2;
                     }
 
                     SlitherGame.Graphics.GraphicsDevice.DrawUserIndexedPrimitives(
                         PrimitiveType.TriangleList,
                         chunk.VertexData,
                         0,
-                        metaSegments,
+                        vertexCount,
                         Trail.TrailIndices,
                         0,
-                        count,
+                        primitiveCount,
                         Trail.TrailDec
                     );
                 }
