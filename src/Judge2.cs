@@ -469,7 +469,7 @@ namespace Slither
                 // with no pucks falls back to the screen centre, which avoids dividing by zero.
                 if (myScoreRegion.ScoredPucks.Count >= 1)
                 {
-                    sum /= (float)myScoreRegion.ScoredPucks.Count;
+                    sum /= myScoreRegion.ScoredPucks.Count;
                 }
 
                 else
@@ -1137,7 +1137,7 @@ namespace Slither
         public int AddScoreBonuses(int startingScore, float gameTime)
         {
             //score for puck number
-            float rawScore = (float)(startingScore) * (float)(PuckMultiplier);
+            float rawScore = startingScore * PuckMultiplier;
 
             //time bonus
             float timeMultiplier = MathHelper.Clamp((gameTime - MaxBonusTime) / (MaxTime - MaxBonusTime), 0, 1);

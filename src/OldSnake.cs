@@ -173,7 +173,7 @@ namespace Slither
             // normalize the angle to snake is going in to 
             // the range of 0 to TWO_PI
             float oldAngle = (float)Math.Atan2(
-                (double)Direction.Y, (double)Direction.X);
+                Direction.Y, Direction.X);
             // Atan2 returns -PI..PI; adding TwoPi and taking the remainder maps it to 0..TwoPi.
             oldAngle = (oldAngle + MathHelper.TwoPi) % MathHelper.TwoPi;
 
@@ -215,7 +215,7 @@ namespace Slither
             {
                 // normalize the angle of the snake's movement
                 float desiredAngle = (float)Math.Atan2(
-                    (double)desiredDirection.Y, (double)desiredDirection.X);
+                    desiredDirection.Y, desiredDirection.X);
                 desiredAngle = (desiredAngle + MathHelper.TwoPi) % MathHelper.TwoPi;
 
                 //find the difference in the angle we're facing and the angle we
@@ -407,8 +407,7 @@ namespace Slither
             var mouseState = Mouse.GetState();
             if (mouseState.LeftButton == ButtonState.Pressed)
             {
-                var mouseState2 = Mouse.GetState();
-                var mousePosition = new Vector2(mouseState2.X, Mouse.GetState().Y);
+                var mousePosition = new Vector2(mouseState.X, mouseState.Y);
                 Vector2 screenPosition = Vector2.Zero;
                 float scale = 1.0f;
                 // MouseLeadModifier moves the aim point back along the heading, which softens

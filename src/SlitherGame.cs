@@ -20,7 +20,7 @@ namespace Slither
 		#region Static
 
 		public static GraphicsDeviceManager Graphics = null;
-		public static Microsoft.Xna.Framework.Content.ContentManager ContentMan = null;
+		public static ContentManager ContentMan = null;
 		public static GameTime Time = null;
 		public static SpriteBatch Sprites = null;
 		public static SlitherGame Instance = null;
@@ -172,7 +172,7 @@ namespace Slither
 			Viewport.X = 0;
 			Viewport.Y = 0;
 			Viewport.Width = Graphics.GraphicsDevice.Viewport.Width;
-			Viewport.Height = SlitherGame.Graphics.GraphicsDevice.Viewport.Height;
+			Viewport.Height = Graphics.GraphicsDevice.Viewport.Height;
 
 			Font = Content.Load<SpriteFont>("SpriteFont1");
 
@@ -301,9 +301,7 @@ namespace Slither
 				}
 
 				// exit on escape
-				GamePadState gamePadState = GamePad.GetState(PlayerIndex.One);
-				GamePadButtons buttons = gamePadState.Buttons;
-				if (buttons.Back == ButtonState.Pressed ||
+				if (gamePad1State.Buttons.Back == ButtonState.Pressed ||
 					Keyboard.GetState().IsKeyDown(Keys.Escape))
 				{
 					// ButtonDown stays set after Escape from another state returns here, so the
@@ -570,8 +568,7 @@ namespace Slither
 				DebugScoreDisplay = keyboardState.IsKeyDown(Keys.S);
 
 				// check for retry
-				MouseState mouseState2 = Mouse.GetState();
-				if (mouseState2.RightButton == ButtonState.Pressed)
+				if (mouseState.RightButton == ButtonState.Pressed)
 				{
 					State = GameState.LeavingScore;
 					Retry = true;
@@ -643,9 +640,7 @@ namespace Slither
 			// exit on escape
 			if (state != GameState.Editor)
 			{
-				GamePadState gamePadState = GamePad.GetState(PlayerIndex.One);
-				GamePadButtons buttons = gamePadState.Buttons;
-				if (buttons.Back == ButtonState.Pressed ||
+				if (gamePad1State.Buttons.Back == ButtonState.Pressed ||
 					Keyboard.GetState().IsKeyDown(Keys.Escape))
 				{
 					if (!ButtonDown)
@@ -1156,7 +1151,7 @@ namespace Slither
 			for (int i = 0; i < count; i++)
 			{
 				float roll = (float)r.NextDouble();
-				if (roll < (float)black / (float)(black + white))
+				if (roll < (float)black / (black + white))
 				{
 					color[i] = true;
 					black--;
@@ -1196,7 +1191,7 @@ namespace Slither
 			for (int i = 0; i < count; i++)
 			{
 				// get the current angle
-				float angle = (float)keys[i] / (float)count * MathHelper.TwoPi;
+				float angle = (float)keys[i] / count * MathHelper.TwoPi;
 				// currentRadius is the spacing radius used for collision only. The puck's drawn
 				// size comes from radiusMult below, so spacing and visible size vary
 				// independently.

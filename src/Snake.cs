@@ -331,10 +331,9 @@ namespace Slither
 
             // allows puck to change from good to bad in-game
             float currTime = (float)SlitherGame.Time.TotalGameTime.TotalSeconds;
-            MouseState rightMouseState = Mouse.GetState();
             // A held right button flips the alignment at most once per AlignmentChangeCooldown
             // seconds.
-            if (rightMouseState.RightButton == ButtonState.Pressed && currTime > (LastAlignmentChangeClickTime + AlignmentChangeCooldown))
+            if (mouseState.RightButton == ButtonState.Pressed && currTime > (LastAlignmentChangeClickTime + AlignmentChangeCooldown))
             {
                 LastAlignmentChangeStartTime = currTime;
                 // The start time drives the flash in GetAlignmentDrawParameters.
@@ -343,7 +342,7 @@ namespace Slither
             }
 
             // Releasing the button clears the cooldown, so a fresh click can flip again at once.
-            if (Mouse.GetState().RightButton == ButtonState.Released)
+            if (mouseState.RightButton == ButtonState.Released)
                 LastAlignmentChangeClickTime = 0;
         }
 
@@ -356,7 +355,7 @@ namespace Slither
             bool withinEndZone = (Position - StartPos).Length() <= TailEndZone;
             bool farEnough = Distance >= MinTravelDistance;
 
-            if (releasedMouse && HasStarted && releasedMouse && withinEndZone)
+            if (releasedMouse && HasStarted && withinEndZone)
                 return farEnough;
 
             return false;
@@ -373,13 +372,12 @@ namespace Slither
             if (Mouse.GetState().LeftButton == ButtonState.Pressed)
             {
                 MouseState ms = Mouse.GetState();
-                Vector2 mousePos = new Vector2(ms.X, Mouse.GetState().Y);
+                Vector2 mousePos = new Vector2(ms.X, ms.Y);
 
-                Vector2 leadPos = Vector2.Zero;
                 float leadScale = 1;
                 // The aim point sits MouseLeadModifier behind the head along its heading, and the
                 // mouse is compared to that point in screen pixels.
-                leadPos = Position - Direction * MouseLeadModifier;
+                Vector2 leadPos = Position - Direction * MouseLeadModifier;
                 SlitherGame.GameSpaceToScreenSpace(leadPos, Radius, ref leadPos, ref leadScale);
 
                 desiredDir = mousePos - leadPos;
