@@ -36,11 +36,9 @@ namespace Slither
         public float MaxSpeed;
         public float MouseLeadModifier;
 
-        // -- NEW ALIGNMENT/FLASH STUFF --
         public float LastAlignmentChangeStartTime;
         public float LastAlignmentChangeClickTime;
         public bool CanPushPucks;
-        // ------------------------------
 
         public void LoadContent(string filename)
         {
@@ -449,7 +447,6 @@ namespace Slither
             Trail.TrailEffect.Parameters["SegmentLength"].SetValue(Trail.TileLength);
             Trail.TrailEffect.Parameters["LeadDistance"].SetValue(Distance);
 
-            // New shader code
             Vector4 addColor = Vector4.Zero;
             float uvDirectionModifier = 1;
             GetAlignmentDrawParameters(ref addColor, ref uvDirectionModifier);
@@ -513,7 +510,6 @@ namespace Slither
             }
             else
             {
-                //new shader code.
                 if (Alignment)
                     uvFlip = 1;
                 else
